@@ -1,0 +1,11 @@
+namespace CyveBex
+{
+	class AnnotationReceivedData
+	{
+		public AnnotationReceivedData()
+		{
+		}
+
+		public string message { get; set; }
+	}
+}

@@ -1,0 +1,25 @@
+namespace CyveBex
+{
+	public class IPAddressInfo
+	{
+		#region Constructors
+
+		public IPAddressInfo()
+		{
+		}
+		#endregion
+
+		#region - Properties
+
+		/// <summary>
+		/// Gets/sets the IP address.
+		/// </summary>
+		public string Address { get; set; }
+
+		/// <summary>
+		/// Gets/sets the network interface's IPv6 interface index.
+		/// </summary>
+		public int interfaceIndex { get; set; }
+		#endregion
+	}
+}
