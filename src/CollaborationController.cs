@@ -191,7 +191,7 @@ namespace CyveBex
 		public void nextMessage(NextClientMessageRaw nextClientMessageRaw)
 		{
 			NextClientMessage e = new NextClientMessage(nextClientMessageRaw);
-			SendCollaborationCommandEvent(CollaborationCommand.NextMessage, e);
+			SendCollaborationCommandEvent(CollaborationCommand.NextClientMessage, e);
 		}
 
 		public void ping(string data)

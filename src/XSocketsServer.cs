@@ -15,7 +15,6 @@ using Lorvator.Collaboration;
 using Lorvator.Data;
 using Lorvator.Data.Answers;
 using Lorvator.Logging;
-using Lorvator.Remotes;
 using Lorvator.Shared;
 using XSockets.Core.Common.Configuration;
 using XSockets.Core.Common.Socket;
@@ -23,7 +22,6 @@ using XSockets.Core.Common.Socket.Event.Arguments;
 using XSockets.Core.Configuration;
 using XSockets.Core.XSocket.Helpers;
 using XSockets.Plugin.Framework;
-using XSockets.Plugin.Framework.Attributes;
 using XSockets.Plugin.Framework.Exceptions;
 
 namespace CyveBex
