@@ -85,6 +85,7 @@ namespace CyveBex
 		{
 			Trace.WriteLine("CollaborationController_OnOpen: " + e.Controller.ClientGuid);
 			Trace.WriteLine(e.Controller.ToString());
+			this.Heartbeat();
 		}
 
 		void CollaborationController_OnError(object sender, OnErrorArgs e)

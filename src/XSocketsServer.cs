@@ -371,7 +371,7 @@ namespace CyveBex
 						XSocketHelper.Send(collaborationController, null, "NoPresentation");
 					}
 					});
-			} else if (clientSessionID != Guid.Empty && !isReconnect) {
+			} else if (clientSessionID != Guid.Empty && clientSessionID != sessionID) {
 				Task.Factory.StartNew(() => { 
 						using (var autoreleasePool = new NSAutoreleasePool()) {
 						if (isFallback) {
@@ -1143,10 +1143,9 @@ namespace CyveBex
 			foreach (ICommunicationClient client in clientsToClear) {
 				XSocketsClient xSocketsClient = client as XSocketsClient;
 
-				// A client that is not an XSocketsClient ends the whole loop, and the clients
-				// after it are not cleared.
+				// A client that is not an XSocketsClient is skipped.
 				if (xSocketsClient == null)
-					return;
+					continue;
 
 				CollaborationController collaborationController = xSocketsClient.Client as CollaborationController;
 				XSocketHelper.Send (collaborationController, null, "ClearHelp");			
