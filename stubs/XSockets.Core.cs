@@ -172,7 +172,8 @@ namespace XSockets.Core.XSocket
 		}
 
 		public event EventHandler<OnClientConnectArgs> OnOpen;
-		public event EventHandler<OnClientConnectArgs> OnReopen;
+		/// <summary>No connection is reopened here, so this is never raised.</summary>
+		public event EventHandler<OnClientConnectArgs> OnReopen { add { } remove { } }
 		public event EventHandler<OnErrorArgs> OnError;
 		public event EventHandler<OnClientDisconnectArgs> OnClose;
 

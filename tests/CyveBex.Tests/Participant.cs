@@ -29,8 +29,12 @@ namespace CyveBex.Tests
 		{
 			Socket.Options.KeepAliveInterval = TimeSpan.Zero;
 			Socket.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/Collaboration" + query), CancellationToken.None).Wait();
-			if (listen)
-				new Thread(Listen) { IsBackground = true }.Start();
+			if (!listen)
+				return;
+			new Thread(Listen) { IsBackground = true }.Start();
+			// The answer shows that the server has opened this participant's controller.
+			Send("ping", "open");
+			Receive("pong");
 		}
 
 		void Listen()
@@ -150,6 +154,11 @@ namespace CyveBex.Tests
 			settings.SessionSettings.PresentationType = PresentationType.Collaboration;
 			settings.SessionSettings.ParticipantListType = participantListType;
 			return settings;
+		}
+
+		protected static Question Question(int questionID, QuestionType type = QuestionType.MultipleChoice)
+		{
+			return new Question { QuestionID = questionID, SlideNumber = questionID, Type = type };
 		}
 
 		protected void StartPresentation(ParticipantListType participantListType = ParticipantListType.Anonymous)
