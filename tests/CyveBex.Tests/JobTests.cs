@@ -443,6 +443,7 @@ namespace CyveBex.Tests
 				Assert.Equal(1, (int)a.Receive("EndPresentation")["messageNumber"]);
 				Assert.Equal("closed", (string)a.Next()["event"]);
 				Assert.True(watch.ElapsedMilliseconds >= 1950);
+				Take(Disconnected);
 				Assert.Empty(Server.Clients);
 			}
 		}
