@@ -67,7 +67,7 @@ namespace CyveBex.Tests
 		/// <summary>
 		/// The next message that has not been taken; "closed" once the connection is closed.
 		/// </summary>
-		public JObject Next(int timeout = 5000)
+		public JObject Next()
 		{
 			if (skipped.Count > 0) {
 				var first = skipped[0];
@@ -75,14 +75,14 @@ namespace CyveBex.Tests
 				return first;
 			}
 			JObject message;
-			Assert.True(received.TryTake(out message, timeout), "no message within " + timeout + " ms");
+			Assert.True(received.TryTake(out message, 5000), "no message within 5 s");
 			return message;
 		}
 
 		/// <summary>
 		/// The first message of that event; the others before it stay for Next.
 		/// </summary>
-		public JToken Receive(string eventName, int timeout = 5000)
+		public JToken Receive(string eventName)
 		{
 			var match = skipped.FirstOrDefault(m => (string)m["event"] == eventName);
 			if (match != null) {
@@ -91,7 +91,7 @@ namespace CyveBex.Tests
 			}
 			while (true) {
 				JObject message;
-				Assert.True(received.TryTake(out message, timeout), "no " + eventName + " within " + timeout + " ms");
+				Assert.True(received.TryTake(out message, 5000), "no " + eventName + " within 5 s");
 				if ((string)message["event"] == eventName)
 					return message["data"];
 				skipped.Add(message);
