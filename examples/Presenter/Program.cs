@@ -39,7 +39,8 @@ namespace Presenter
 		{
 			if (value == null)
 				return String.Empty;
-			return String.Join(", ", value.GetType().GetProperties().Select(p => p.Name + "=" + (p.GetValue(value) is ICommunicationClient client ? client.UniqueID : p.GetValue(value))));
+			return String.Join(", ", value.GetType().GetProperties().Select(p => new { p.Name, Value = p.GetValue(value) })
+				.Select(p => p.Name + "=" + (p.Value is ICommunicationClient client ? client.UniqueID : p.Value)));
 		}
 	}
 }
