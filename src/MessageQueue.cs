@@ -71,8 +71,8 @@ namespace CyveBex
 			lock (thisLock)
 			{
 				messages.Clear();
+				nextMessageNumber = 1;
 			}
-			nextMessageNumber = 1;
 		}
 
 		#region IEnumerable Members
