@@ -1024,7 +1024,7 @@ namespace CyveBex
 			this.ClientLoginsDisabled = false;
 
 			object obj = new { messageNumber = this.messageQueue.NextMessageNumber };
-			foreach (ICommunicationClient client in clients) {
+			foreach (ICommunicationClient client in new List<ICommunicationClient>(clients)) {
 				CollaborationController cc = ((client as XSocketsClient).Client as CollaborationController);
 				XSocketHelper.Send (cc, XSocketHelper.ToTextArgs(cc, obj, "EndPresentation"));
 			}
