@@ -168,6 +168,9 @@ namespace CyveBex
 			}
 			catch (SocketException)
 			{
+				// Nothing listens on a port that could not be bound, so the caller is told rather
+				// than Start reporting the server as running.
+				throw;
 			}
 
 			return configSettings;
