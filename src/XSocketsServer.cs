@@ -208,9 +208,9 @@ namespace CyveBex
 
 			foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
 			{
-				// Skips loopback and interface type 131, and listens on every IPv4 address of the
+				// Skips loopback and tunnel interfaces, and listens on every IPv4 address of the
 				// remaining interfaces.
-				if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback || (int)nic.NetworkInterfaceType == 131) continue;
+				if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback || nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
 				foreach (UnicastIPAddressInformation ip in nic.GetIPProperties().UnicastAddresses)
 				{
 					if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
