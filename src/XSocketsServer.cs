@@ -697,7 +697,7 @@ namespace CyveBex
 		/// </summary>
 		public void PoseQuestion(Question q)
 		{
-			this.UpdateCurrentQuestioAndScreenshot(q);
+			this.UpdateCurrentQuestionAndScreenshot(q);
 
 			if (q.Type == QuestionType.Empty)
 				return;
@@ -713,7 +713,7 @@ namespace CyveBex
 			this.pauseQuestionMessageNumber = 0;
 
 			// Create the new pose question message.
-			object obj = CreateCollaborationPoseQuestionOjbect(q);
+			object obj = CreateCollaborationPoseQuestionObject(q);
 			this.poseQuestionMessageNumber = messageQueue.Add(new Message() { Name = "PoseQuestion", Data = obj });
 
 			// Pose the question.
@@ -734,7 +734,7 @@ namespace CyveBex
 
 		public void PoseQuestion(ICommunicationClient client, Question q)
 		{
-			this.UpdateCurrentQuestioAndScreenshot(q);
+			this.UpdateCurrentQuestionAndScreenshot(q);
 
 			XSocketsClient xSocketsClient = client as XSocketsClient;
 
@@ -742,7 +742,7 @@ namespace CyveBex
 				return;
 
 			CollaborationController cs = xSocketsClient.Client as CollaborationController;
-			object obj = CreateCollaborationPoseQuestionOjbect(q);
+			object obj = CreateCollaborationPoseQuestionObject(q);
 			XSocketHelper.Send (cs, XSocketHelper.ToTextArgs(cs, obj, "PoseQuestion"));
 		}
 
@@ -770,9 +770,9 @@ namespace CyveBex
 			messageQueue.RemoveMessage(this.updateScreenShotMessageNumber);
 			this.updateScreenShotMessageNumber = 0;
 
-			this.UpdateCurrentQuestioAndScreenshot(q);
+			this.UpdateCurrentQuestionAndScreenshot(q);
 
-			object obj = CreateCollaborationSetQuestionOjbect(q);
+			object obj = CreateCollaborationSetQuestionObject(q);
 
 			this.setQuestionMessageNumber = messageQueue.Add(new Message() { Name = "SetQuestion", Data = obj });
 
@@ -837,7 +837,7 @@ namespace CyveBex
 
 		public void SetQuestion(ICommunicationClient client, Question q)
 		{
-			this.UpdateCurrentQuestioAndScreenshot(q);
+			this.UpdateCurrentQuestionAndScreenshot(q);
 
 			XSocketsClient xSocketsClient = client as XSocketsClient;
 
@@ -845,7 +845,7 @@ namespace CyveBex
 				return;
 
 			CollaborationController cc = xSocketsClient.Client as CollaborationController;
-			object obj = CreateCollaborationSetQuestionOjbect(q);
+			object obj = CreateCollaborationSetQuestionObject(q);
 			XSocketHelper.Send (cc, XSocketHelper.ToTextArgs(cc, obj, "SetQuestion"));
 			cc.Busy = true;
 		}
@@ -855,7 +855,7 @@ namespace CyveBex
 		/// changes to q do not touch currentQuestion. Also refreshes the screenshot kept for
 		/// SetQuestion and StartPresentation payloads.
 		/// </summary>
-		void UpdateCurrentQuestioAndScreenshot(Question q)
+		void UpdateCurrentQuestionAndScreenshot(Question q)
 		{
 			currentQuestion = Question.FromXElement(q.ToXElement());
 			currentQuestion.CopyTransitoryState(q);
@@ -868,7 +868,7 @@ namespace CyveBex
 			}
 		}
 
-		object CreateCollaborationSetQuestionOjbect(Question q)
+		object CreateCollaborationSetQuestionObject(Question q)
 		{
 			// The message number is read before the caller adds the message, so it matches the
 			// number Add assigns if Add uses NextMessageNumber.
@@ -878,7 +878,7 @@ namespace CyveBex
 			return obj;
 		}
 
-		object CreateCollaborationPoseQuestionOjbect(Question q)
+		object CreateCollaborationPoseQuestionObject(Question q)
 		{
 			string standards = String.Empty;
 
