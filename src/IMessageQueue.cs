@@ -6,7 +6,7 @@ namespace CyveBex
 	{
 		int Add(Message message);
 
-		Message NextMessage(int prvMessageNumber);
+		Message NextMessage(int previousMessageNumber);
 
 		void Clear();
 

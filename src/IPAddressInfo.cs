@@ -17,7 +17,7 @@ namespace CyveBex
 		public string Address { get; set; }
 
 		/// <summary>
-		/// Gets/sets the network interface's IPv6 interface index.
+		/// Gets/sets the network interface's IPv4 interface index.
 		/// </summary>
 		public int interfaceIndex { get; set; }
 		#endregion

@@ -550,14 +550,14 @@ namespace CyveBex
 			}
 		}
 
-		ICommunicationClient GetCommunicationClient(IXSocketController xSocketsClient)
+		ICommunicationClient GetCommunicationClient(IXSocketController xSocketController)
 		{
 			ICommunicationClient client = null;
 
 			// Iterates over a copy so Add and Remove on other threads do not break the loop. The
 			// cast assumes every entry is an XSocketsClient.
 			foreach (XSocketsClient candidateClient in  new List<ICommunicationClient>(Clients)) {
-				if (candidateClient.Client == xSocketsClient) {
+				if (candidateClient.Client == xSocketController) {
 					client = candidateClient;
 					break;
 				}
