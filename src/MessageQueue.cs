@@ -136,11 +136,7 @@ namespace CyveBex
 					return null;
 
 				int key = messages.Keys[index + 1];
-				Message message = messages[key];
-
-				if (message != null)
-					return message;
-				return null;
+				return messages[key];
 			}
 		}
 

@@ -115,7 +115,7 @@ namespace CyveBex
 
 		void ScreenChanged(NSNotification notification)
 		{
-			MonoMac.AppKit.NSScreen screen = MonoMac.AppKit.NSScreen.MainScreen;
+			NSScreen screen = NSScreen.MainScreen;
 			screenWidth = (int)screen.Frame.Width;
 			screenHeight = (int)screen.Frame.Height;
 		}
@@ -873,9 +873,7 @@ namespace CyveBex
 			// The message number is read before the caller adds the message, so it matches the
 			// number Add assigns if Add uses NextMessageNumber.
 			SetQuestionMessage message = new SetQuestionMessage(this.messageQueue.NextMessageNumber, q.QuestionID, q.SlideNumber, this.lastScreenShotBase64Image);
-			object obj = message;
-
-			return obj;
+			return message;
 		}
 
 		object CreateCollaborationPoseQuestionObject(Question q)
@@ -886,7 +884,7 @@ namespace CyveBex
 			if (q.Standards.Standards.Count > 0)
 				standards = q.Standards.ToXDocument().ToString();
 
-			AdvancedAnswer advAnswer = q.AdvancedAnswer as AdvancedAnswer;		// this cast will be null is this is not an advanced answer question
+			AdvancedAnswer advAnswer = q.AdvancedAnswer;
 
 			string alternateText = String.Empty;
 
