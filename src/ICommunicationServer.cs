@@ -21,13 +21,15 @@ namespace CyveBex
 
 		event ClientConnectedHandler ClientDisconnected;
 
-		event ClientConnectedHandler ClientReconnected; void Start();
+		event ClientConnectedHandler ClientReconnected;
 
 		event CollaborationEventHandler CollaborationEvent;
 
 		#endregion
 
 		#region Public Functions
+
+		void Start();
 
 		void Stop();
 
